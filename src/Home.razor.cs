@@ -437,11 +437,13 @@ public class Home : ComponentBase, IDisposable
         }
 
         // Setup runs before detection and both are awaited in order. The board family list and
-        // default selection are in place before any device is auto-selected.
+        // default selection are in place before any device is auto-selected. After a failed setup
+        // detection is left to the user, as it would clear the "Setup failed" banner.
         if (firstRender)
         {
             await EnsureSetupAsync();
-            await DetectDevicesAsync();
+            if (_resultMessage is null)
+                await DetectDevicesAsync();
         }
     }
 

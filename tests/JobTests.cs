@@ -55,6 +55,23 @@ public class JobTests : InstallerContext
     }
 
     [Fact]
+    public void SetUp_KeepsItsFailureShown()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Folder);
+        try
+        {
+            var home = Render<Home>();
+            home.WaitForAssertion(() => Assert.StartsWith("Setup failed: ", home.Find(".result-error").TextContent), Wait);
+            Assert.Contains("No boards available", home.Markup);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void Browse_ShowsThePickedSketchAndKeepsItWhenCancelled()
     {
         var home = RenderHome();
