@@ -111,12 +111,16 @@ public class PhotinoWindow
         while (listener.IsListening)
         {
             var context = await listener.GetContextAsync();
-            _ = Task.Run(() => context.Request.IsWebSocketRequest ? RelayAsync(context) : Answer(context));
+            _ = Task.Run(async () =>
+            {
+                if (context.Request.IsWebSocketRequest) await RelayAsync(context);
+                else Answer(context);
+            });
         }
     }
 
     /// <summary>Answers a request through the scheme handler, its URL mapped onto the loaded base.</summary>
-    private Task Answer(HttpListenerContext context)
+    private void Answer(HttpListenerContext context)
     {
         var response = context.Response;
         var url = new Uri(_baseUri, context.Request.Url!.PathAndQuery).ToString();
@@ -136,7 +140,6 @@ public class PhotinoWindow
         }
 
         response.Close();
-        return Task.CompletedTask;
     }
 
     /// <summary>Carries web messages both ways until the page's connection closes, which closes the window.</summary>
