@@ -46,7 +46,7 @@ public abstract class InstallerContext : BunitContext
         var seen = new List<string>();
         home.OnMarkupUpdated += (_, _) =>
         {
-            foreach (var line in home.FindAll(".console-line").Select(l => l.TextContent).Where(l => !seen.Contains(l)))
+            foreach (var line in Lines(home).Where(l => !seen.Contains(l)))
                 seen.Add(line);
         };
         return seen;

@@ -127,16 +127,16 @@ public class PhotinoWindow
         using var content = _schemeHandlers[_baseUri.Scheme](this, _baseUri.Scheme, url, out var contentType);
         if (content is null)
             response.StatusCode = 404;
-        else if (contentType.StartsWith("text/html"))
-        {
-            response.ContentType = contentType;
-            var page = new StreamReader(content).ReadToEnd().Replace("<head>", "<head>" + Bridge);
-            response.OutputStream.Write(Encoding.UTF8.GetBytes(page));
-        }
         else
         {
             response.ContentType = contentType;
-            content.CopyTo(response.OutputStream);
+            if (contentType.StartsWith("text/html"))
+            {
+                var page = new StreamReader(content).ReadToEnd().Replace("<head>", "<head>" + Bridge);
+                response.OutputStream.Write(Encoding.UTF8.GetBytes(page));
+            }
+            else
+                content.CopyTo(response.OutputStream);
         }
 
         response.Close();
