@@ -352,14 +352,18 @@ public class Home : ComponentBase, IDisposable
     /// <summary>
     /// Selects a port and starts serial monitoring on it, with an optional startup
     /// delay before the port opens (used to let the board finish booting after upload).
+    /// keepOutput leaves the console as it is (used to keep the install's log after upload).
     /// </summary>
-    private void SelectPort(string port, int startupDelayMs = 0)
+    private void SelectPort(string port, int startupDelayMs = 0, bool keepOutput = false)
     {
         _selectedPort = port;
-        // Output from a previously selected port is discarded when switching ports. The JS scroll
-        // call is fire-and-forget.
-        _outputLines.Clear();
-        _ = JS.InvokeVoidAsync("resetConsoleScroll", "console-output");
+        // Output from a previously selected port is discarded when switching ports, unless
+        // keepOutput is set. The JS scroll call is fire-and-forget.
+        if (!keepOutput)
+        {
+            _outputLines.Clear();
+            _ = JS.InvokeVoidAsync("resetConsoleScroll", "console-output");
+        }
 
         // Each serial line is pushed through InvokeAsync so that the console list is only mutated
         // on the renderer's context. startupDelayMs is passed straight through; 0 means open
@@ -638,9 +642,9 @@ public class Home : ComponentBase, IDisposable
 
             // Always reopen the serial port after install attempt (success or failure).
             // A 3-second startup delay gives the board time to finish booting before
-            // the port is opened.
+            // the port is opened. The compile and upload output stays in the console.
             if (!string.IsNullOrEmpty(_selectedPort))
-                SelectPort(_selectedPort, startupDelayMs: 3000);
+                SelectPort(_selectedPort, startupDelayMs: 3000, keepOutput: true);
 
             StateHasChanged();
         }

@@ -145,6 +145,7 @@ public class JobTests : InstallerContext
         Assert.Contains(">>> Compiling Blink.ino for arduino:avr:mega:cpu=atmega2560...", seen);
         Assert.Contains($">>> Uploading to {port}...", seen);
         ShowsFromDevice(home, device, "booted");
+        Assert.Contains($">>> Uploading to {port}...", Lines(home));
     }
 
     [Fact]
@@ -158,7 +159,7 @@ public class JobTests : InstallerContext
         home.Find(".btn-install").Click();
 
         home.WaitForAssertion(() => Assert.StartsWith("Installation failed: ", home.Find(".result-error").TextContent), Wait);
-        Assert.Contains(seen, l => l.Contains("oops"));
+        Assert.Contains(Lines(home), l => l.Contains("oops"));
         Assert.DoesNotContain(seen, l => l.StartsWith(">>> Uploading"));
     }
 
