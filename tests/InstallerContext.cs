@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Photino.NET;
 using Tallalor.Pulse.ArduinoInstaller.Components.Pages;
@@ -56,8 +57,8 @@ public abstract class InstallerContext : BunitContext
         home.FindAll(".console-line").Select(l => l.TextContent).ToArray();
 
     /// <summary>Picks a value in the board card's dropdowns: 0 is the family, then its options.</summary>
-    protected static void Choose(IRenderedComponent<Home> home, int dropdown, string value) =>
-        home.FindAll("select.board-select")[dropdown].Change(new ChangeEventArgs { Value = value });
+    protected static Task Choose(IRenderedComponent<Home> home, int dropdown, string value) =>
+        home.FindAll("select.board-select")[dropdown].ChangeAsync(new ChangeEventArgs { Value = value });
 
     /// <summary>Writes a sketch into the test folder (not into a folder of its own name).</summary>
     protected string Sketch(string name, string code)
@@ -68,10 +69,10 @@ public abstract class InstallerContext : BunitContext
     }
 
     /// <summary>Browse, with the stand-in dialog answered by the given line.</summary>
-    protected static void Browse(IRenderedComponent<Home> home, string answer)
+    protected static Task Browse(IRenderedComponent<Home> home, string answer)
     {
         Console.SetIn(new StringReader(answer + Environment.NewLine));
-        home.Find("button.btn-secondary").Click();
+        return home.Find("button.btn-secondary").ClickAsync(new MouseEventArgs());
     }
 
     /// <summary>A pty pair: returns the installer's port and the device's end.</summary>

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Tallalor.Pulse.ArduinoInstaller.Components.Pages;
 
 namespace Tallalor.Pulse.ArduinoInstaller.Tests;
@@ -72,73 +73,73 @@ public class JobTests : InstallerContext
     }
 
     [Fact]
-    public void Browse_ShowsThePickedSketchAndKeepsItWhenCancelled()
+    public async Task Browse_ShowsThePickedSketchAndKeepsItWhenCancelled()
     {
         var home = RenderHome();
-        Browse(home, Sketch("Blink", Blink));
+        await Browse(home, Sketch("Blink", Blink));
         Assert.Equal("Blink.ino", home.Find(".sketch-name").TextContent);
 
-        Browse(home, "");
+        await Browse(home, "");
         Assert.Equal("Blink.ino", home.Find(".sketch-name").TextContent);
     }
 
     [Fact]
-    public void Family_LoadsItsOptionsAndInstallNeedsEveryChoice()
+    public async Task Family_LoadsItsOptionsAndInstallNeedsEveryChoice()
     {
         Device("0");
         var home = RenderHome();
-        Browse(home, Sketch("Blink", Blink));
-        Choose(home, 0, "arduino:avr:nano");
+        await Browse(home, Sketch("Blink", Blink));
+        await Choose(home, 0, "arduino:avr:nano");
         home.WaitForAssertion(() => Assert.Equal(4, home.FindAll("select.board-select")[1].Children.Length));
         Assert.True(home.Find(".btn-install").HasAttribute("disabled"));
 
-        Choose(home, 1, "atmega328old");
+        await Choose(home, 1, "atmega328old");
         Assert.False(home.Find(".btn-install").HasAttribute("disabled"));
 
-        Choose(home, 0, "");
+        await Choose(home, 0, "");
         Assert.Single(home.FindAll("select.board-select"));
         Assert.True(home.Find(".btn-install").HasAttribute("disabled"));
     }
 
     [Fact]
-    public void Detect_ListsThePortsAndSelectsOnlyALoneOne()
+    public async Task Detect_ListsThePortsAndSelectsOnlyALoneOne()
     {
         var home = RenderHome();
         Assert.Equal("No devices found", home.Find(".no-devices").TextContent);
 
         var (first, _) = Device("0");
-        Detect(home);
+        await Detect(home);
         Assert.Equal(first, home.Find("input[checked]").GetAttribute("value"));
 
         var (second, _) = Device("1");
-        Detect(home);
+        await Detect(home);
         Assert.Equal([$"{first} (Serial Port)", $"{second} (Serial Port)"], home.FindAll(".port-label").Select(l => l.TextContent));
         Assert.Empty(home.FindAll("input[checked]"));
     }
 
     [Fact]
-    public void SerialMonitor_StreamsTheSelectedPortOnly()
+    public async Task SerialMonitor_StreamsTheSelectedPortOnly()
     {
         var (_, firstDevice) = Device("0");
         var home = RenderHome();
         ShowsFromDevice(home, firstDevice, "first board");
 
         var (second, secondDevice) = Device("1");
-        Detect(home);
-        home.Find($"input[value='{second}']").Change(new ChangeEventArgs());
+        await Detect(home);
+        await home.Find($"input[value='{second}']").ChangeAsync(new ChangeEventArgs());
         Assert.Empty(Lines(home));
         ShowsFromDevice(home, secondDevice, "second board");
         Assert.DoesNotContain("first board", Lines(home));
     }
 
     [Fact]
-    public void Install_CompilesUploadsAndReopensThePort()
+    public async Task Install_CompilesUploadsAndReopensThePort()
     {
         var (port, device) = Device("0");
         var home = RenderHome();
         var seen = RecordLines(home);
-        Browse(home, Sketch("Blink", Blink));
-        Choose(home, 1, "atmega2560");
+        await Browse(home, Sketch("Blink", Blink));
+        await Choose(home, 1, "atmega2560");
         home.Find(".btn-install").Click();
 
         home.WaitForAssertion(() => Assert.Equal("Installation complete. The device is ready.", home.Find(".result-success").TextContent), Wait);
@@ -149,13 +150,13 @@ public class JobTests : InstallerContext
     }
 
     [Fact]
-    public void Install_NeverUploadsAFailedCompile()
+    public async Task Install_NeverUploadsAFailedCompile()
     {
         Device("0");
         var home = RenderHome();
         var seen = RecordLines(home);
-        Browse(home, Sketch("Broken", "void setup() { oops }\nvoid loop() {}\n"));
-        Choose(home, 1, "atmega2560");
+        await Browse(home, Sketch("Broken", "void setup() { oops }\nvoid loop() {}\n"));
+        await Choose(home, 1, "atmega2560");
         home.Find(".btn-install").Click();
 
         home.WaitForAssertion(() => Assert.StartsWith("Installation failed: ", home.Find(".result-error").TextContent), Wait);
@@ -177,9 +178,6 @@ public class JobTests : InstallerContext
         Assert.False(PortOpen());
     }
 
-    private static void Detect(IRenderedComponent<Home> home)
-    {
-        home.FindAll("button.btn-secondary")[1].Click();
-        home.WaitForState(() => home.FindAll(".status-label").Count == 0, Wait);
-    }
+    private static Task Detect(IRenderedComponent<Home> home) =>
+        home.FindAll("button.btn-secondary")[1].ClickAsync(new MouseEventArgs());
 }
